@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 public class WorkerTests
@@ -63,6 +64,8 @@ public class WorkerTests
         var worker = Worker(dir, Session + " " + client.Id);
         Setup.WaitFor(() => ScriptRuns(dir));
         Setup.WaitFor(() => !ScriptRuns(dir));
+        // Gives the worker time to reach its wait for the client: a client gone before that is exit 1.
+        Thread.Sleep(1000);
         client.Kill();
         Assert.Equal(0, Setup.Exit(worker));
         Assert.Equal(earlier, File.ReadAllText(Status(dir)));
