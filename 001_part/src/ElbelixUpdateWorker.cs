@@ -87,7 +87,11 @@ internal static class ElbelixUpdateWorker
                         else File.Move(status + ".tmp", status);
                     }
                 }
-                catch { }
+                catch
+                {
+                    // A failure that cannot be recorded exits with 1 rather than as a success.
+                    return 1;
+                }
             }
 
             try
