@@ -6,6 +6,10 @@ using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 
+// Both test classes start processes; they run one at a time, so that no two tests do so at once
+// in the one Mono test host.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Shared setup: temp folders, install folders laid out by stubs/install, runtime manifests and
 /// processes with bounded waits.
