@@ -215,17 +215,17 @@ internal static class JogarElbelix
                     Directory.CreateDirectory(destination);
                     for (int i = 0; i < Names.Length; i++)
                     {
-                        var out_file = Path.Combine(destination, Names[i]);
+                        var targetFile = Path.Combine(destination, Names[i]);
                         // Matches only the exact hash, so a target holding an accepted store
                         // variant is replaced.
-                        if (Matches(out_file, i)) continue;
+                        if (Matches(targetFile, i)) continue;
                         var temporary = Path.Combine(destination, Guid.NewGuid().ToString("N") + ".tmp");
                         try
                         {
                             File.Copy(Path.Combine(source, Names[i]), temporary);
                             if (!Matches(temporary, i)) throw new IOException("O arquivo mudou durante a importação.");
-                            if (File.Exists(out_file)) File.Replace(temporary, out_file, null);
-                            else File.Move(temporary, out_file);
+                            if (File.Exists(targetFile)) File.Replace(temporary, targetFile, null);
+                            else File.Move(temporary, targetFile);
                         }
                         finally { if (File.Exists(temporary)) File.Delete(temporary); }
                     }
