@@ -111,7 +111,7 @@ internal static class ElbelixUpdateWorker
                 File.Delete(status);
                 File.WriteAllText(
                     retryAck,
-                    new JavaScriptSerializer().Serialize(new { requestId = requestId }),
+                    new JavaScriptSerializer().Serialize(new { requestId }),
                     new UTF8Encoding(false));
                 File.Delete(retryRequest);
             }
