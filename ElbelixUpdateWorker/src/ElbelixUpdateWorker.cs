@@ -99,11 +99,11 @@ internal static class ElbelixUpdateWorker
                 // Without an error status there is nothing to retry, so the loop ends with exit
                 // code 0.
                 if (!File.Exists(status) || !File.ReadAllText(status).Contains("\"phase\":\"error\"")) break;
-                using (Process current = Process.GetProcessById(clientProcessId))
+                using (Process client = Process.GetProcessById(clientProcessId))
                 {
-                    while (!current.HasExited && !File.Exists(retryRequest)) Thread.Sleep(150);
+                    while (!client.HasExited && !File.Exists(retryRequest)) Thread.Sleep(150);
                     // The client closing while waiting ends the worker with 0 instead of retrying.
-                    if (current.HasExited) break;
+                    if (client.HasExited) break;
                 }
                 string requestId = File.ReadAllText(retryRequest);
                 // The status is cleared before the acknowledgement, which echoes the request id,
